@@ -295,7 +295,7 @@ namespace RALVOVAN.BleBridge
         /// <summary>
         /// Profiles are tried in list order. clearProfile runs after every candidate that is not
         /// returned, including failed ones. Require never returns a write-only profile.
-        /// AllowWriteOnly returns the first profile that opens in either mode. Auto prefers any
+        /// AllowWriteOnly returns the first profile that opens in either mode. Prefer prefers any
         /// FullDuplex profile and falls back to write-only ones only after all have been tried.
         /// Returns null when nothing qualifies.
         /// </summary>
@@ -328,14 +328,14 @@ namespace RALVOVAN.BleBridge
                 if (result == BleProfileOpenResult.WriteOnly)
                 {
                     if (receivePreference == BleReceivePreference.AllowWriteOnly) return candidate;
-                    // Auto only records the write-only profile here. It has been cleared below, so
+                    // Prefer only records the write-only profile here. It has been cleared below, so
                     // the fallback pass must open it again.
-                    if (receivePreference == BleReceivePreference.Auto) writeOnlyCandidates.Add(candidate);
+                    if (receivePreference == BleReceivePreference.Prefer) writeOnlyCandidates.Add(candidate);
                 }
                 clearProfile();
             }
-            // Fallback pass for Auto. Write-only candidates are reopened in their original order.
-            if (receivePreference == BleReceivePreference.Auto)
+            // Fallback pass for Prefer. Write-only candidates are reopened in their original order.
+            if (receivePreference == BleReceivePreference.Prefer)
             {
                 for (int index = 0; index < writeOnlyCandidates.Count; index++)
                 {
@@ -343,7 +343,7 @@ namespace RALVOVAN.BleBridge
                     BleProfileOpenResult result = openProfile(candidate);
                     // Any non-failed result is accepted in the fallback pass, including
                     // FullDuplex.
-                    if (result != BleProfileOpenResult.Failed) return candidate;
+                    if (result != BleProfileOpenResult.Unavailable) return candidate;
                     clearProfile();
                 }
             }

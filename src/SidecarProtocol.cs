@@ -15,7 +15,7 @@ namespace RALVOVAN.BleBridge {
         public const int ReliableAckTimeoutMilliseconds = 2400;
         private readonly BridgeEngine engine;
         private readonly Action shutdown;
-        public BridgeProtocol(BridgeEngine engine, Action shutdown) {
+        public BridgeProtocol(BridgeEngine engine, Action shutdown = null) {
             if (engine == null) throw new ArgumentNullException("engine");
             this.engine = engine; this.shutdown = shutdown;
         }
@@ -151,7 +151,7 @@ namespace RALVOVAN.BleBridge {
     }
 
     internal static class GattAsyncWait {
-        public static T Complete<T>(System.Threading.Tasks.Task<T> task, int timeoutMilliseconds, Action cancel) {
+        public static T Complete<T>(System.Threading.Tasks.Task<T> task, int timeoutMilliseconds, Action cancel = null) {
             if (task == null) throw new ArgumentNullException("task");
             // WaitAny returns -1 on timeout. A negative budget is clamped to 0 so it polls once
             // instead of waiting forever.
