@@ -15,7 +15,6 @@ using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using Windows.Devices.Bluetooth;
-using Windows.Devices.Bluetooth.Advertisement;
 using Windows.Devices.Bluetooth.GenericAttributeProfile;
 using Windows.Devices.Enumeration;
 using Windows.Foundation;
@@ -84,7 +83,6 @@ namespace Windows.Storage.Streams
         public uint UnconsumedBufferLength { get { return (uint)(data.Length - position); } }
         public void ReadBytes(byte[] value)
         {
-            if (value.Length > UnconsumedBufferLength) throw new EndOfStreamException();
             Buffer.BlockCopy(data, position, value, 0, value.Length);
             position += value.Length;
         }
@@ -107,7 +105,7 @@ namespace Windows.Devices.Bluetooth
 
     public enum BluetoothConnectionStatus { Disconnected, Connected }
 
-    public enum BluetoothCacheMode { Cached, Uncached }
+    public enum BluetoothCacheMode { Uncached }
 
     /// <summary>
     /// One line of the device list file.
@@ -255,7 +253,7 @@ namespace Windows.Devices.Bluetooth
 
 namespace Windows.Devices.Bluetooth.Advertisement
 {
-    public enum BluetoothLEScanningMode { Passive, Active }
+    public enum BluetoothLEScanningMode { Active }
 
     public enum BluetoothLEAdvertisementWatcherStatus { Created, Started, Stopped, Aborted }
 
@@ -338,7 +336,7 @@ namespace Windows.Devices.Bluetooth.GenericAttributeProfile
 {
     public enum GattCommunicationStatus { Success, Unreachable, ProtocolError, AccessDenied }
 
-    public enum GattOpenStatus { Unspecified, Success, AlreadyOpened, SharingViolation }
+    public enum GattOpenStatus { Success, AlreadyOpened, SharingViolation }
 
     public enum GattSharingMode { SharedReadAndWrite }
 
