@@ -299,6 +299,7 @@ namespace RALVOVAN.BleBridge
                     pendingMotion.Cancel();
                     pendingMotion.Complete(false, "Cleared by newer sequenced control", 0);
                     pendingMotion = null;
+                    motionReplaced++;
                 }
                 if (isStop)
                 {

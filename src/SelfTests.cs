@@ -1206,6 +1206,7 @@ namespace RALVOVAN.BleBridge
                             "UDP PING mismatch");
                 }
             }
+            shutdown.Dispose();
         }
 
         // Each accepted TCP socket owns its own IPC protocol, event channel

@@ -107,8 +107,9 @@ namespace RALVOVAN.BleBridge
         {
             if (IsOpen)
                 return;
-            // Each Open restarts the budget clock and clears the abort flag left by an earlier
-            // failed open.
+            // A device left by a dropped link is released first. Each Open restarts the budget
+            // clock and clears the abort flag left by an earlier failed open.
+            Close();
             closing = false;
             openAborted = false;
             openClock.Restart();
