@@ -95,6 +95,9 @@ namespace RALVOVAN.BleBridge.Tests
         public void Dispose()
         {
             try { if (!Process.HasExited) Process.Kill(); } catch (InvalidOperationException) { }
+            // Waits for the output readers to end, so none reads a closed descriptor that a later
+            // pipe reuses.
+            Process.WaitForExit();
             Process.Dispose();
         }
 
