@@ -1,13 +1,6 @@
 using System;
 using System.Collections.Generic;
-using WGenericCharacteristic = Windows.Devices.Bluetooth.GenericAttributeProfile.GattCharacteristic;
-using WGenericCommunicationStatus = Windows.Devices.Bluetooth.GenericAttributeProfile.GattCommunicationStatus;
-using WGenericCharacteristicProperties = Windows.Devices.Bluetooth.GenericAttributeProfile.GattCharacteristicProperties;
-using WGenericClientCharacteristicConfigurationDescriptorValue = Windows.Devices.Bluetooth.GenericAttributeProfile.GattClientCharacteristicConfigurationDescriptorValue;
-using WGenericReadResult = Windows.Devices.Bluetooth.GenericAttributeProfile.GattReadResult;
-using WGenericService = Windows.Devices.Bluetooth.GenericAttributeProfile.GattDeviceService;
-using WGenericValueChangedEventArgs = Windows.Devices.Bluetooth.GenericAttributeProfile.GattValueChangedEventArgs;
-using WGenericWriteOption = Windows.Devices.Bluetooth.GenericAttributeProfile.GattWriteOption;
+using Windows.Devices.Bluetooth.GenericAttributeProfile;
 
 namespace RALVOVAN.BleBridge
 {
@@ -20,11 +13,11 @@ namespace RALVOVAN.BleBridge
         /// Only an Unreachable status is retried, and only while attempt is 0 or 1. From attempt 2
         /// on, this always returns false whatever the status.
         /// </summary>
-        public static bool ShouldRetry(WGenericCommunicationStatus status, bool empty, int attempt)
+        public static bool ShouldRetry(GattCommunicationStatus status, bool empty, int attempt)
         {
-            return attempt < 2 && status == WGenericCommunicationStatus.Unreachable;
+            return attempt < 2 && status == GattCommunicationStatus.Unreachable;
         }
-        public static string Diagnostic(string stage, WGenericCommunicationStatus status,
+        public static string Diagnostic(string stage, GattCommunicationStatus status,
             byte? protocolError, int count)
         {
             // A null protocol error prints as "none". A value prints as two hex digits, e.g. 5

@@ -3,18 +3,8 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.InteropServices.WindowsRuntime;
 using System.Threading;
-using WAdvBluetoothError = Windows.Devices.Bluetooth.BluetoothError;
-using WAdvWatcher = Windows.Devices.Bluetooth.Advertisement.BluetoothLEAdvertisementWatcher;
-using WAdvScanningMode = Windows.Devices.Bluetooth.Advertisement.BluetoothLEScanningMode;
-using WAdvWatcherStatus = Windows.Devices.Bluetooth.Advertisement.BluetoothLEAdvertisementWatcherStatus;
-using WGenericCharacteristic = Windows.Devices.Bluetooth.GenericAttributeProfile.GattCharacteristic;
-using WGenericCommunicationStatus = Windows.Devices.Bluetooth.GenericAttributeProfile.GattCommunicationStatus;
-using WGenericCharacteristicProperties = Windows.Devices.Bluetooth.GenericAttributeProfile.GattCharacteristicProperties;
-using WGenericClientCharacteristicConfigurationDescriptorValue = Windows.Devices.Bluetooth.GenericAttributeProfile.GattClientCharacteristicConfigurationDescriptorValue;
-using WGenericReadResult = Windows.Devices.Bluetooth.GenericAttributeProfile.GattReadResult;
-using WGenericService = Windows.Devices.Bluetooth.GenericAttributeProfile.GattDeviceService;
-using WGenericValueChangedEventArgs = Windows.Devices.Bluetooth.GenericAttributeProfile.GattValueChangedEventArgs;
-using WGenericWriteOption = Windows.Devices.Bluetooth.GenericAttributeProfile.GattWriteOption;
+using Windows.Devices.Bluetooth;
+using Windows.Devices.Bluetooth.Advertisement;
 
 namespace RALVOVAN.BleBridge
 {
@@ -23,31 +13,31 @@ namespace RALVOVAN.BleBridge
     /// </summary>
     internal static class BleScanDiagnostics
     {
-        public static string DescribeWatcherStop(WAdvBluetoothError error)
+        public static string DescribeWatcherStop(BluetoothError error)
         {
             switch (error)
             {
-                case WAdvBluetoothError.RadioNotAvailable:
+                case BluetoothError.RadioNotAvailable:
                     return "蓝牙扫描已中止：蓝牙开关处于关闭状态，或电脑没有可用的 BLE 适配器。";
-                case WAdvBluetoothError.NotSupported:
+                case BluetoothError.NotSupported:
                     return "蓝牙扫描已中止：当前蓝牙适配器或驱动不支持 BLE GATT。";
-                case WAdvBluetoothError.DeviceNotConnected:
+                case BluetoothError.DeviceNotConnected:
                     return "蓝牙扫描已中止：蓝牙适配器未就绪，请重新插拔适配器并检查驱动。";
-                case WAdvBluetoothError.ResourceInUse:
+                case BluetoothError.ResourceInUse:
                     return "蓝牙扫描已中止：蓝牙资源正被其他程序占用，请关闭其他蓝牙控制程序后重试。";
-                case WAdvBluetoothError.DisabledByPolicy:
+                case BluetoothError.DisabledByPolicy:
                     return "蓝牙扫描已中止：蓝牙已被 Windows 或企业策略禁用，请检查系统策略。";
-                case WAdvBluetoothError.TransportNotSupported:
+                case BluetoothError.TransportNotSupported:
                     return "蓝牙扫描已中止：当前适配器不支持 Bluetooth Low Energy 传输。";
-                case WAdvBluetoothError.DisabledByUser:
+                case BluetoothError.DisabledByUser:
                     return "蓝牙扫描已中止：蓝牙已在 Windows 设置中关闭，请先开启蓝牙。";
-                case WAdvBluetoothError.ConsentRequired:
+                case BluetoothError.ConsentRequired:
                     return "蓝牙扫描已中止：Windows 要求蓝牙访问授权，请在系统隐私与蓝牙设置中允许桌面应用访问。";
                 // Reached when the watcher stopped before the scan asked it to, yet reported no
                 // error.
-                case WAdvBluetoothError.Success:
+                case BluetoothError.Success:
                     return "蓝牙扫描被系统提前停止，请重启蓝牙开关并检查适配器驱动。";
-                case WAdvBluetoothError.OtherError:
+                case BluetoothError.OtherError:
                     return "蓝牙扫描已中止：Windows 蓝牙服务返回未知错误，请重启蓝牙开关或电脑后重试。";
                 // Unlisted codes are shown as their numeric value.
                 default:
@@ -85,24 +75,24 @@ namespace RALVOVAN.BleBridge
         {
             object sync = new object();
             Dictionary<ulong, ScanRecord> records = new Dictionary<ulong, ScanRecord>();
-            WAdvWatcher watcher = new WAdvWatcher();
+            BluetoothLEAdvertisementWatcher watcher = new BluetoothLEAdvertisementWatcher();
             // Active mode requests scan responses, which can carry the local name when the
             // advertisement itself does not.
-            watcher.ScanningMode = WAdvScanningMode.Active;
+            watcher.ScanningMode = BluetoothLEScanningMode.Active;
             ManualResetEvent watcherStopped = new ManualResetEvent(false);
             // Stays 0 while the scan is running and becomes 1 once this method stops the watcher.
             // This tells a self-requested stop apart from one the system imposed. It is an int so
             // Interlocked can be used.
             int stopRequested = 0;
             bool unexpectedStop = false;
-            WAdvBluetoothError stopError = WAdvBluetoothError.Success;
+            BluetoothError stopError = BluetoothError.Success;
             Exception startException = null;
-            Windows.Foundation.TypedEventHandler<WAdvWatcher,
+            Windows.Foundation.TypedEventHandler<BluetoothLEAdvertisementWatcher,
                 Windows.Devices.Bluetooth.Advertisement.BluetoothLEAdvertisementReceivedEventArgs>
                 receivedHandler =
-                new Windows.Foundation.TypedEventHandler<WAdvWatcher,
+                new Windows.Foundation.TypedEventHandler<BluetoothLEAdvertisementWatcher,
                     Windows.Devices.Bluetooth.Advertisement.BluetoothLEAdvertisementReceivedEventArgs>(
-                        (WAdvWatcher sender, Windows.Devices.Bluetooth.Advertisement.BluetoothLEAdvertisementReceivedEventArgs args) =>
+                        (BluetoothLEAdvertisementWatcher sender, Windows.Devices.Bluetooth.Advertisement.BluetoothLEAdvertisementReceivedEventArgs args) =>
                 {
                     try
                     {
@@ -138,12 +128,12 @@ namespace RALVOVAN.BleBridge
                     }
                     catch {}
                 });
-            Windows.Foundation.TypedEventHandler<WAdvWatcher,
+            Windows.Foundation.TypedEventHandler<BluetoothLEAdvertisementWatcher,
                 Windows.Devices.Bluetooth.Advertisement.BluetoothLEAdvertisementWatcherStoppedEventArgs>
                 stoppedHandler =
-                new Windows.Foundation.TypedEventHandler<WAdvWatcher,
+                new Windows.Foundation.TypedEventHandler<BluetoothLEAdvertisementWatcher,
                     Windows.Devices.Bluetooth.Advertisement.BluetoothLEAdvertisementWatcherStoppedEventArgs>(
-                        (WAdvWatcher sender, Windows.Devices.Bluetooth.Advertisement.BluetoothLEAdvertisementWatcherStoppedEventArgs args) =>
+                        (BluetoothLEAdvertisementWatcher sender, Windows.Devices.Bluetooth.Advertisement.BluetoothLEAdvertisementWatcherStoppedEventArgs args) =>
                 {
                     // Only stops that happen while stopRequested is still 0 are recorded as
                     // unexpected.
@@ -152,7 +142,7 @@ namespace RALVOVAN.BleBridge
                         lock (sync)
                         {
                             unexpectedStop = true;
-                            stopError = args == null ? WAdvBluetoothError.OtherError : args.Error;
+                            stopError = args == null ? BluetoothError.OtherError : args.Error;
                         }
                     }
                     // This event can arrive after the finally block has closed the wait handle. In
@@ -173,12 +163,12 @@ namespace RALVOVAN.BleBridge
                 {
                     lock (sync) { if (!unexpectedStop) unexpectedStop = true; }
                 }
-                else if (watcher.Status == WAdvWatcherStatus.Aborted)
+                else if (watcher.Status == BluetoothLEAdvertisementWatcherStatus.Aborted)
                 {
                     lock (sync)
                     {
                         unexpectedStop = true;
-                        if (stopError == WAdvBluetoothError.Success) stopError = WAdvBluetoothError.OtherError;
+                        if (stopError == BluetoothError.Success) stopError = BluetoothError.OtherError;
                     }
                 }
             }
