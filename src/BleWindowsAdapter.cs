@@ -97,15 +97,15 @@ namespace RALVOVAN.BleBridge
                     try
                     {
                         string name = args.Advertisement == null ? string.Empty : args.Advertisement.LocalName;
-                        bool protocol = false;
+                        bool knownService = false;
                         if (args.Advertisement != null)
                         {
                             foreach (Guid service in args.Advertisement.ServiceUuids)
-                                if (BleUartProfiles.IsKnownService(service)) { protocol = true; break; }
+                                if (BleUartProfiles.IsKnownService(service)) { knownService = true; break; }
                         }
                         // A device is kept only if it advertises a known UART service or its name
                         // matches a typical module name.
-                        if (!protocol && !LooksLikeTargetName(name)) return;
+                        if (!knownService && !LooksLikeTargetName(name)) return;
                         short rssi = args.RawSignalStrengthInDBm;
                         // Readings outside -127..-1 dBm are discarded.
                         if (rssi >= 0 || rssi < -127) return;

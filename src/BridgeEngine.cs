@@ -261,7 +261,7 @@ namespace RALVOVAN.BleBridge
             if (error.Length > 0) return null;
             var ticket = new SendTicket(WireText.CleanId(id), validated, isStop ? SendKind.Stop : SendKind.Control);
             SendTicket replaced = null;
-            List<SendTicket> clearedMotion = null;
+            List<SendTicket> clearedControls = null;
             var emergencyStop = isStop && string.Equals(validated, "@ESTOP", StringComparison.Ordinal);
             var pauseStop = isStop && string.Equals(validated, "@PAUSE", StringComparison.Ordinal);
             lock (queueSync)
@@ -310,7 +310,7 @@ namespace RALVOVAN.BleBridge
                     {
                         if (controls.Count > 0)
                         {
-                            clearedMotion = new List<SendTicket>(controls.Count);
+                            clearedControls = new List<SendTicket>(controls.Count);
                             for (var node = controls.First; node != null; )
                             {
                                 var following = node.Next;
@@ -318,7 +318,7 @@ namespace RALVOVAN.BleBridge
                                 // except queued @ESTOP lines, which stay ahead of it.
                                 if (emergencyStop || node.Value.Line != "@ESTOP")
                                 {
-                                    clearedMotion.Add(node.Value);
+                                    clearedControls.Add(node.Value);
                                     controls.Remove(node);
                                 }
                                 node = following;
@@ -344,11 +344,11 @@ namespace RALVOVAN.BleBridge
                 lock (queueSync) motionReplaced++;
                 replaced.Complete(false, "Cleared by stop command", 0);
             }
-            if (clearedMotion != null)
+            if (clearedControls != null)
             {
-                for (var i = 0; i < clearedMotion.Count; i++)
+                for (var i = 0; i < clearedControls.Count; i++)
                 {
-                    clearedMotion[i].Complete(
+                    clearedControls[i].Complete(
                         false,
                         emergencyStop ? "Cleared by emergency stop command" : "Cleared by pause command",
                         0);
@@ -433,9 +433,9 @@ namespace RALVOVAN.BleBridge
                 // repetition behavior.
                 var ticketRetryPolicy = ticket.Target as IWriteRetryPolicy;
                 var guardedTransaction = ticket.Line.StartsWith("@DO EPOCH=", StringComparison.Ordinal);
-                var applicationRetriesDuringWarmup =
+                var retryFailedWrites =
                     ticketRetryPolicy == null || ticketRetryPolicy.RetryFailedWrites;
-                if (guardedTransaction || !applicationRetriesDuringWarmup)
+                if (guardedTransaction || !retryFailedWrites)
                     attemptLimit = 1;
                 var attempts = 0;
                 string error = string.Empty;
@@ -494,7 +494,7 @@ namespace RALVOVAN.BleBridge
                     {
                         RaiseProtocolEvent("ERROR|" + WireText.ToBase64(
                             (ticket.Kind == SendKind.Motion ? "Motion" : "Control")
-                            + (!applicationRetriesDuringWarmup ? " USB write failed: " : " BLE write failed: ") + error));
+                            + (!retryFailedWrites ? " USB write failed: " : " BLE write failed: ") + error));
                     }
                 }
             }
