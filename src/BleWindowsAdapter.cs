@@ -198,14 +198,13 @@ namespace RALVOVAN.BleBridge
             {
                 // Unnamed devices are listed as "BLE UART". Ties on RSSI are ordered by name,
                 // ignoring case.
-                List<BleDeviceInfo> devices = records.Values.Select(record => new BleDeviceInfo
+                return records.Values.Select(record => new BleDeviceInfo
                 {
                     Address = record.Address,
                     Name = string.IsNullOrWhiteSpace(record.Name) ? "BLE UART" : record.Name.Trim(),
                     Rssi = Median(record.Samples)
                 }).OrderByDescending(device => device.Rssi)
                   .ThenBy(device => device.Name, StringComparer.OrdinalIgnoreCase).ToList();
-                return devices;
             }
         }
         /// <summary>

@@ -460,7 +460,7 @@ namespace RALVOVAN.BleBridge
                     bytes = new byte[reader.UnconsumedBufferLength];
                     reader.ReadBytes(bytes);
                 }
-                Interlocked.Add(ref notificationByteCount, (long)bytes.Length);
+                Interlocked.Add(ref notificationByteCount, bytes.Length);
                 Interlocked.Increment(ref notificationFragmentCount);
                 IList<string> lines = lineAssembler.Append(bytes);
                 if (lines.Count > 0)
