@@ -25,7 +25,7 @@ namespace RALVOVAN.BleBridge
             try
             {
                 RunTest("USB 串口桥接与禁止重发", TestUsbBridge, passed);
-                RunTest("R36 代次隔离与禁止重发", TestR36EpochFence, passed);
+                RunTest("R36 代次隔离与禁止重发", TestEpochFence, passed);
                 RunTest("GATT 有界重试及原始错误", TestGattRetryDiagnostics, passed);
                 RunTest("GATT 原始异常与超时取消", TestGattAsyncWait, passed);
                 RunTest("GATT 访问检查与共享打开", TestGattServiceAccess, passed);
@@ -65,14 +65,14 @@ namespace RALVOVAN.BleBridge
         /// device announces a newer epoch. A frame stamped with the current epoch must still go
         /// out. Later receipts must never move the epoch backwards.
         /// </summary>
-        private static void TestR36EpochFence()
+        private static void TestEpochFence()
         {
             var adapter = new FakeBleAdapter();
             using (var engine = new BridgeEngine(adapter))
             {
                 // Connect with Require, so the link must have a receive path for epoch lines to
                 // arrive.
-                engine.Connect(187723572702975UL, BleReceivePreference.Require);
+                engine.Connect(0xAABBCCDDEEFFUL, BleReceivePreference.Require);
                 var connection = adapter.LastConnection;
                 // This device line sets the active epoch to 73, so the first "@DO EPOCH=73" frame
                 // below is current and must succeed.
@@ -795,7 +795,7 @@ namespace RALVOVAN.BleBridge
             {
                 string failure;
                 engine.Scan(1);
-                engine.Connect(187723572702975UL);
+                engine.Connect(0xAABBCCDDEEFFUL);
                 var connection = adapter.LastConnection;
                 connection.WriteGate.Reset();
                 Require(engine.QueueMotion("L000001", out failure), failure);
@@ -840,7 +840,7 @@ namespace RALVOVAN.BleBridge
             {
                 string failure;
                 engine.Scan(1);
-                engine.Connect(187723572702975UL);
+                engine.Connect(0xAABBCCDDEEFFUL);
                 var connection = adapter.LastConnection;
                 connection.WriteGate.Reset();
                 Require(engine.QueueMotion("L000010", out failure), failure);
@@ -887,7 +887,7 @@ namespace RALVOVAN.BleBridge
             {
                 string failure;
                 engine.Scan(1);
-                engine.Connect(187723572702975UL);
+                engine.Connect(0xAABBCCDDEEFFUL);
                 var connection = adapter.LastConnection;
                 connection.WriteGate.Reset();
                 var activeControl = engine.QueueReliable(
@@ -974,7 +974,7 @@ namespace RALVOVAN.BleBridge
             {
                 string failure;
                 engine.Scan(1);
-                engine.Connect(187723572702975UL);
+                engine.Connect(0xAABBCCDDEEFFUL);
                 var connection = adapter.LastConnection;
                 connection.WriteGate.Reset();
                 var activeControl = engine.QueueReliable(
@@ -1063,7 +1063,7 @@ namespace RALVOVAN.BleBridge
                     }
                 };
                 engine.Scan(1);
-                engine.Connect(187723572702975UL);
+                engine.Connect(0xAABBCCDDEEFFUL);
                 adapter.LastConnection.EmitLine("@STATUS air=7");
                 Require(captured == "LINE|" + WireText.ToBase64("@STATUS air=7"),
                         "notification wire event mismatch");
